@@ -8,10 +8,10 @@ namespace ValraVan
 {
     internal class UpdaterCore
     {
-        private const string UPDATE_VERSION_URL =
-            "https://updates.example/updates/version.txt";
-        private const string UPDATE_ZIP_URL =
-            "https://updates.example/updates/update.zip";
+        private static string UPDATE_VERSION_URL =>
+            (Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example") + "/updates/version.txt";
+        private static string UPDATE_ZIP_URL =>
+            (Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example") + "/updates/update.zip";
 
         private const string LOCAL_VERSION_FILE = "version.txt";
         private const string GAME_EXE = "EvtaRio.exe";
